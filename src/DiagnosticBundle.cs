@@ -105,6 +105,69 @@ internal static partial class DiagnosticBundle
         return buffer.ToArray();
     }
 
+    /// <summary>
+    /// Returns the row rebuilt from the fields LocalDiagnosticLog writes, or null for anything else:
+    /// another shape, an unknown field, a time outside the summary's 48 h window, or a name or
+    /// detail outside the safe set, which keeps addresses, paths and messages out of the bundle.
+    /// </summary>
+    internal static string? Sanitize(string line, DateTimeOffset now)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(line);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.TryGetProperty("time", out var timeElement) || !timeElement.TryGetDateTimeOffset(out var time) ||
+                time < now.AddHours(-48) || time > now ||
+                !root.TryGetProperty("event", out var name) || name.ValueKind != JsonValueKind.String ||
+                !SafeName().IsMatch(name.GetString()!))
+                return null;
+            using var buffer = new MemoryStream();
+            using (var json = new Utf8JsonWriter(buffer))
+            {
+                json.WriteStartObject();
+                foreach (var property in root.EnumerateObject())
+                {
+                    var value = property.Value;
+                    switch (property.Name)
+                    {
+                        case "time": json.WriteString("time", time.ToUniversalTime()); break;
+                        case "event": json.WriteString("event", value.GetString()); break;
+                        case "detail" when value.ValueKind == JsonValueKind.String && SafeDetail().IsMatch(value.GetString()!):
+                            json.WriteString("detail", value.GetString()); break;
+                        case "http_status" when value.TryGetInt32(out var status):
+                            json.WriteNumber("http_status", status); break;
+                        case "values" when value.ValueKind == JsonValueKind.Object:
+                            json.WriteStartObject("values");
+                            foreach (var item in value.EnumerateObject())
+                            {
+                                if (!SafeName().IsMatch(item.Name) ||
+                                    item.Value.ValueKind is not (JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False))
+                                    return null;
+                                json.WritePropertyName(item.Name);
+                                item.Value.WriteTo(json);
+                            }
+                            json.WriteEndObject();
+                            break;
+                        default: return null;
+                    }
+                }
+                json.WriteEndObject();
+            }
+            return Encoding.UTF8.GetString(buffer.ToArray());
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
+        {
+            return null;
+        }
+    }
+
+    [System.Text.RegularExpressions.GeneratedRegex(@"\A[a-z0-9_.]{1,64}\z")]
+    private static partial System.Text.RegularExpressions.Regex SafeName();
+
+    [System.Text.RegularExpressions.GeneratedRegex(@"\A[A-Za-z0-9_.,:-]{0,256}\z")]
+    private static partial System.Text.RegularExpressions.Regex SafeDetail();
+
     private static void Write(ZipArchive zip, string name, string content)
     {
         using var stream = new StreamWriter(
