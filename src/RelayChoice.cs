@@ -5,7 +5,11 @@ namespace CysaTia.Windows;
 public sealed class RelayChoice(string id, string label) : INotifyPropertyChanged
 {
     public string Id { get; } = id;
-    public string Label => L.T(label);
+    /// <summary>
+    /// The label is "city · country", so each part is looked up alone: the city as received and the
+    /// country by its own entry.
+    /// </summary>
+    public string Label => string.Join(" · ", label.Split(" · ").Select(L.T));
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>

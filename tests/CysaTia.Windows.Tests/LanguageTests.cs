@@ -73,6 +73,7 @@ public sealed class LanguageTests : IDisposable
     {
         var model = new Presentation(false) { DiagnosticMessage = "Verificando…" };
         model.SetNotice("Preparando entrada com {0}…", "Google");
+        model.ApplyRelays(System.Text.Json.JsonDocument.Parse("[{\"id\":\"br\",\"country_code\":\"br\",\"city\":\"São Paulo\"}]").RootElement);
         var languages = model.Languages.Select(l => l.Name);
         Assert.Equal(new[] { "Português (Brasil)", "English" }, languages);
 
@@ -81,10 +82,12 @@ public sealed class LanguageTests : IDisposable
         Assert.Equal(("Disconnected", "Checking…", "Preparing sign-in with Google…", "Connect game"),
             (model.StatusLabel, model.DiagnosticMessage, model.Notice, model.ConnectLabel));
         Assert.Equal("CysaTia for Windows · " + model.ProductVersion, model.VersionLabel);
+        Assert.Equal("São Paulo · Brazil", model.Relays[0].Label);
         Assert.True(File.Exists(Saved));
 
         L.Apply("pt-BR", false);
         Assert.Equal(("Desconectado", "Verificando…", "Preparando entrada com Google…"),
             (model.StatusLabel, model.DiagnosticMessage, model.Notice));
+        Assert.Equal("São Paulo · Brasil", model.Relays[0].Label);
     }
 }
