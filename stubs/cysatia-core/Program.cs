@@ -1,5 +1,5 @@
-// Stand-in for cysatia-core.exe, which is not in this repository: it answers the app's commands
-// as ../shared/CORE.md describes, with its server-side state in one JSON file. Each part names the
+// Stand-in for cysatia-core.exe, which is not in this repository: it answers the app's commands,
+// with its server-side state in one JSON file. Each part names the
 // outside service it replaces at its top.
 using System.Text;
 using System.Text.Json.Nodes;
