@@ -6,8 +6,8 @@ public sealed class RelayChoice(string id, string label) : INotifyPropertyChange
 {
     public string Id { get; } = id;
     /// <summary>
-    /// The label is "city · country", so each part is looked up alone: the city as received and the
-    /// country by its own entry.
+    /// The label is "city · country", so each part is looked up alone: the country finds its own
+    /// entry, and a city without one shows as received.
     /// </summary>
     public string Label => string.Join(" · ", label.Split(" · ").Select(L.T));
     public event PropertyChangedEventHandler? PropertyChanged;
