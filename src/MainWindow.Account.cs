@@ -172,7 +172,8 @@ public partial class MainWindow
             if(provider=="apple") LocalDiagnosticLog.RecordAppleAuthorization(url);
             loginPending=true;
             // The deadline is linked to the window lifetime, so closing the window also stops the
-            // expiry wait.
+            // expiry wait; the previous attempt's source is disposed so its link does not stay.
+            loginDeadline?.Dispose();
             loginDeadline=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             Process.Start(new ProcessStartInfo(url){UseShellExecute=true});
             LocalDiagnosticLog.Record("browser_opened");

@@ -80,7 +80,8 @@ public partial class MainWindow
                 await TryInstallStartupUpdateAsync();
             }
         }
-        catch(OperationCanceledException) { }
+        // Only closing the window is silent; the 16 minute deadline is reported as a failed check.
+        catch(OperationCanceledException) when(lifetime.IsCancellationRequested) { }
         catch(Exception)
         {
             Model.UpdateMessage="Não foi possível verificar atualizações. Tentaremos novamente mais tarde.";
@@ -188,7 +189,10 @@ public partial class MainWindow
             using var deadline=new CancellationTokenSource(TimeSpan.FromSeconds(15));
             var output=ReadBoundedAsync(process.StandardOutput,deadline.Token);
             var error=ReadBoundedAsync(process.StandardError,deadline.Token);
-            await process.WaitForExitAsync(deadline.Token);
+            // A core that does not confirm in time is stopped with what it started, so no installer
+            // runs while the failure is shown.
+            try { await process.WaitForExitAsync(deadline.Token); }
+            catch(OperationCanceledException) { process.Kill(entireProcessTree:true); throw; }
             string result=await output;
             using var json=JsonDocument.Parse(result);
             await error;
