@@ -18,7 +18,7 @@ public partial class MainWindow
     /// Public identity lookups are keyed by adapter key with a time stamp; results older than 5
     /// minutes are looked up again.
     /// </summary>
-    private readonly Dictionary<string,(DateTimeOffset ObservedAt,PublicIdentity Value)> publicIdentityCache
+    private readonly Dictionary<string,(DateTimeOffset ObservedAt,PublicIdentity? Value)> publicIdentityCache
         =new(StringComparer.Ordinal);
 
     private void InitializeConnections()

@@ -39,7 +39,7 @@ public partial class MainWindow
         if(checkingUpdate) return;
         checkingUpdate=true;
         using var deadline=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-        deadline.CancelAfter(System.TimeSpan.FromMinutes(16));
+        deadline.CancelAfter(TimeSpan.FromMinutes(16));
         var process=new Process{StartInfo=new ProcessStartInfo(
             Path.Combine(AppContext.BaseDirectory,"cysatia-core.exe"))
         {

@@ -57,9 +57,9 @@ public partial class MainWindow : Window
             Loaded+=async(_,_)=>
             {
                 await InitializeAccountAsync();
-            // Automatic update install waits for this flag, so it never starts before the saved
-            // session has been restored.
-            startupAccountReady=true;
+                // Automatic update install waits for this flag, so it never starts before the saved
+                // session has been restored.
+                startupAccountReady=true;
                 _=RefreshAccessPeriodicallyAsync();
             };
         }

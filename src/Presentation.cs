@@ -517,7 +517,7 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
         string accountRole = access.GetProperty("role").GetString()!;
         bool enabled = access.GetProperty("trial_enabled").GetBoolean();
         System.DateTimeOffset? promotion = access.TryGetProperty("promo_until", out var promoUntilElement) && promoUntilElement.ValueKind == System.Text.Json.JsonValueKind.String
-            ? promoUntilElement.GetDateTimeOffset() : (System.DateTimeOffset?)null;
+            ? promoUntilElement.GetDateTimeOffset() : null;
         // Any provider other than "google" is shown as Apple.
         string authProvider = access.TryGetProperty("auth_provider", out var providerElement) ? providerElement.GetString() ?? "apple" : "apple";
         SetAccount(plan, accessStatus, seconds, day, accountRole, enabled, promotion, authProvider);
