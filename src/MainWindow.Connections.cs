@@ -254,14 +254,14 @@ public partial class MainWindow
             var reply=await AccountRequestAsync("diagnostic_upload",diagnostic:bundle);
             // Show the server-assigned file name even when the full response
             // is a generic error; it is the only value support can verify.
-            if(reply.TryGetProperty("diagnostic_file",out var receptionElement))
+            if(reply.TryGetProperty("diagnostic_file",out var fileElement))
             {
-                string? reception=receptionElement.GetString();
+                string? fileName=fileElement.GetString();
                 // The pattern matches only "diagnostic-" plus 32 lowercase hex digits plus
                 // ".zip.enc", with nothing before or after.
-                if(reception is not null &&
-                   System.Text.RegularExpressions.Regex.IsMatch(reception,
-                   "\\Adiagnostic-[a-f0-9]{32}\\.zip\\.enc\\z")) Model.DiagnosticFile=reception;
+                if(fileName is not null &&
+                   System.Text.RegularExpressions.Regex.IsMatch(fileName,
+                   "\\Adiagnostic-[a-f0-9]{32}\\.zip\\.enc\\z")) Model.DiagnosticFile=fileName;
             }
             if(reply.TryGetProperty("error",out JsonElement diagnosticError))
             {
@@ -280,8 +280,8 @@ public partial class MainWindow
             // cannot verify the upload then.
             if(Model.HasDiagnosticFile)
             {
-                if(reply.TryGetProperty("access",out JsonElement restoredAccountState))
-                    Model.ApplyAccess(restoredAccountState);
+                if(reply.TryGetProperty("access",out JsonElement access))
+                    Model.ApplyAccess(access);
                 Model.DiagnosticMessage=
                     "Diagnóstico enviado. Copie o nome do arquivo abaixo e informe-o ao suporte.";
             }

@@ -208,9 +208,9 @@ public partial class MainWindow
                     {
                         // A missing code falls back to the event name, so the switch below still
                         // selects a message.
-                        int status=reply.TryGetProperty("http_status",out var sv) ? sv.GetInt32() : 0;
-                        string code=reply.TryGetProperty("code",out var c) ?
-                            c.GetString() ?? "" : eventName;
+                        int status=reply.TryGetProperty("http_status",out var statusValue) ? statusValue.GetInt32() : 0;
+                        string code=reply.TryGetProperty("code",out var codeValue) ?
+                            codeValue.GetString() ?? "" : eventName;
                         LocalDiagnosticLog.Record("game_failed",code,status);
                         result=eventName switch
                         {
