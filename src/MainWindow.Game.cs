@@ -128,7 +128,7 @@ public partial class MainWindow
             return;
         }
         if(!Model.CanConnect || accountBusy) return;
-        if(!Model.PreferHome && !Model.HasAvailablePrimary)
+        if(!Model.FallbackEnabled && !Model.HasAvailablePrimary)
         {
             Model.Notice="A internet da casa selecionada está desconectada. Selecione uma conexão disponível.";
             return;

@@ -16,14 +16,14 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
     /// Empty unless the backup is on, so the game side receives no backup adapter when it is
     /// disabled.
     /// </summary>
-    public string GameBackup => PreferHome ? BackupConnection?.Id ?? "" : "";
+    public string GameBackup => FallbackEnabled ? BackupConnection?.Id ?? "" : "";
     public bool HasAvailablePrimary => Connections.Any(c => c.Adapter.Id == homeId);
     public bool HasValidConnectionRoles => homeId != "" && backupId != "" && homeId != backupId;
     /// <summary>
     /// Both role Ids must be set, distinct, and each one present among the current adapters.
     /// </summary>
     public bool HasAvailableFallbackPair => HasValidConnectionRoles && HasAvailablePrimary && Connections.Any(c => c.Adapter.Id == backupId);
-    public bool ShowInvalidConnectionRoles => PreferHome && !HasValidConnectionRoles;
+    public bool ShowInvalidConnectionRoles => FallbackEnabled && !HasValidConnectionRoles;
     public System.Collections.Generic.IReadOnlyList<ConnectionChoice> HomeConnections => Choices(homeId);
     public System.Collections.Generic.IReadOnlyList<ConnectionChoice> BackupConnections => Choices(backupId).Where(c => c.Id != homeId).ToArray();
 
@@ -110,7 +110,7 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
                     {
                         homeId = primary;
                         backupId = secondary;
-                        preferHome = root.GetProperty("enabled").GetBoolean();
+                        fallbackEnabled = root.GetProperty("enabled").GetBoolean();
                     }
                 }
             }
@@ -129,7 +129,7 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
                     System.Text.Json.JsonSerializer.Serialize(new
                     {
                         schema = 1,
-                        enabled = preferHome,
+                        enabled = fallbackEnabled,
                         home = homeId,
                         backup = backupId
                     }));
@@ -289,9 +289,9 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
     public void StartGame()
     {
         if (IsPreview || !CanConnect) return;
-        // The backup choice is frozen here for the whole session, and PreferHome reads this copy
+        // The backup choice is frozen here for the whole session, and FallbackEnabled reads this copy
         // while GameBusy.
-        activeFallback = PreferHome;
+        activeFallback = FallbackEnabled;
         directEstablished = 0;
         GameBusy = true;
         gameState = "starting";
@@ -448,7 +448,7 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
     public bool CanConnect => IsPreview || GameBusy
         ? IsPreview || gameState != "stopping"
         : !AccountBusy && HasAccess && SelectedRelay != null &&
-          (!PreferHome || HasValidConnectionRoles);
+          (!FallbackEnabled || HasValidConnectionRoles);
 
     /// <summary>
     /// A null promoUntil compares false, so promotional status without a date gives no access.
@@ -695,17 +695,17 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
             foreach (var connection in Connections) connection.Hide(value);
         }
     }
-    bool preferHome, activeFallback;
-    public bool PreferHome
+    bool fallbackEnabled, activeFallback;
+    public bool FallbackEnabled
     {
         // While a session runs, this returns the snapshot taken in StartGame, so the running
         // session's backup setting stays fixed. When idle, the saved preference counts only if a
         // usable home/backup pair exists right now.
-        get => GameBusy ? activeFallback : preferHome && HasAvailableFallbackPair;
+        get => GameBusy ? activeFallback : fallbackEnabled && HasAvailableFallbackPair;
         set
         {
-            if (GameBusy || (value && !CanEnableFallback) || preferHome == value) return;
-            preferHome = value;
+            if (GameBusy || (value && !CanEnableFallback) || fallbackEnabled == value) return;
+            fallbackEnabled = value;
             // Turning the backup on can fill empty roles before they are saved.
             ReconcileConnectionRoles();
             SaveConnectionPreferences?.Invoke();

@@ -126,23 +126,23 @@ public class PresentationTests
         model.ApplyAccess(Access("paid"));
         model.SetConnections([Adapter("a"), Adapter("b")]);
         Assert.Equal("b", model.GameAdapter);
-        Assert.False(model.PreferHome);
+        Assert.False(model.FallbackEnabled);
         Assert.Equal("Conexão selecionada — desconectada", model.BackupConnection!.Label);
 
         model.BackupConnection = model.BackupConnections.Single(c => c.Id == "a");
-        Assert.True(model.PreferHome);
+        Assert.True(model.FallbackEnabled);
         Assert.Equal("a", model.GameBackup);
         model.HomeConnection = model.HomeConnections.Single(c => c.Id == "a");
         Assert.Equal(("a", "b"), (model.GameAdapter, model.GameBackup));
         using (var saved = JsonDocument.Parse(File.ReadAllText(file)))
             Assert.Equal("{\"schema\":1,\"enabled\":true,\"home\":\"a\",\"backup\":\"b\"}", saved.RootElement.GetRawText());
 
-        model.PreferHome = false;
+        model.FallbackEnabled = false;
         Assert.Equal("", model.GameBackup);
         model.SetConnections([Adapter("a")]);
         Assert.True(model.ShowTwoConnectionsRequired);
-        model.PreferHome = true;
-        Assert.False(model.PreferHome);
+        model.FallbackEnabled = true;
+        Assert.False(model.FallbackEnabled);
 
         File.WriteAllText(file, "{\"schema\":1,\"enabled\":true,\"home\":\"x\",\"backup\":\"bad\\u0001\"}");
         var other = new Presentation(false);
