@@ -289,8 +289,8 @@ public sealed class Presentation : System.ComponentModel.INotifyPropertyChanged
     public void StartGame()
     {
         if (IsPreview || !CanConnect) return;
-        // The backup choice is frozen here for the whole session, and FallbackEnabled reads this copy
-        // while GameBusy.
+        // The backup choice is frozen here for the whole session, and FallbackEnabled reads this
+        // copy while GameBusy.
         activeFallback = FallbackEnabled;
         directEstablished = 0;
         GameBusy = true;
